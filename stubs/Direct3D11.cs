@@ -97,6 +97,8 @@ namespace Vortice.Direct3D11
         internal readonly int Width, Height, RowPitch;
         internal readonly byte[] Memory;
 
+        public Texture2DDescription Description => new() { Width = (uint)Width, Height = (uint)Height };
+
         internal ID3D11Texture2D(int width, int height)
         {
             (Width, Height, RowPitch) = (width, height, (width * 4 / 256 + 1) * 256);
@@ -123,6 +125,8 @@ namespace Vortice.Direct3D11
             var dst = (ID3D11Texture2D)destination;
             var src = (ID3D11Texture2D)source;
             var box = sourceBox ?? new Box(0, 0, 0, src.Width, src.Height, 1);
+            // As on Direct3D 11, a box reaching outside the source copies nothing.
+            if (box.Left < 0 || box.Top < 0 || box.Right > src.Width || box.Bottom > src.Height) return;
             for (int y = box.Top; y < box.Bottom; y++)
                 Array.Copy(src.Memory, y * src.RowPitch + box.Left * 4,
                     dst.Memory, (dstY + y - box.Top) * dst.RowPitch + dstX * 4, (box.Right - box.Left) * 4);

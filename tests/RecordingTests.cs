@@ -25,19 +25,7 @@ public sealed class RecordingTests : IDisposable
         Assert.Equal(0, video[0].TimeHns);
         Assert.All(video.Zip(video.Skip(1)), p => Assert.True(p.Second.TimeHns - p.First.TimeHns >= 333333));
 
-        var frame = video[^1].Bytes;
-        Assert.Equal(62 * 32 * 4, frame.Length);
-        for (int row = 0; row < 32; row++)
-            for (int x = 0; x < 62; x++)
-            {
-                var px = frame.AsSpan((row * 62 + x) * 4, 4).ToArray();
-                // Rows are stored bottom-up, so the padding row comes first.
-                int y = 31 - row;
-                if (x == 61 || y == 31)
-                    Assert.Equal(new byte[] { 0, 0, 0, 255 }, px);
-                else
-                    Assert.Equal((32 + x, 45 + y), (px[0] | (px[2] & 15) << 8, px[1] | (px[2] >> 4) << 8));
-            }
+        AssertFrame(video[^1].Bytes, 32, 45);
 
         long samples = 0;
         foreach (var audio in rec.Audio)
@@ -46,6 +34,35 @@ public sealed class RecordingTests : IDisposable
             samples += audio.Bytes.Length / 8;
         }
         Assert.True(samples > 0);
+    }
+
+    [Fact]
+    public async Task ARegionPastTheMonitorsEdgeKeepsThePartOnIt()
+    {
+        // Centred on the monitor, these 61×31 physical pixels from (-15, 1598) reach past its left
+        // and bottom edges.
+        var path = await Program.RecordAsync(Path.Combine(_dir, "out.mp4"), new Rect(-10, 1065, 41, 21), Task.Delay(300));
+        AssertFrame(Recording.Read(path).Video.Last().Bytes, -15, 1598);
+    }
+
+    /// <summary>
+    /// A 62×32 frame of the 61×31 source pixels from (left, top): those on the 2880×1620 monitor
+    /// show their position, the rest is opaque black.
+    /// </summary>
+    static void AssertFrame(byte[] frame, int left, int top)
+    {
+        Assert.Equal(62 * 32 * 4, frame.Length);
+        for (int row = 0; row < 32; row++)
+            for (int x = 0; x < 62; x++)
+            {
+                var px = frame.AsSpan((row * 62 + x) * 4, 4).ToArray();
+                // Rows are stored bottom-up, so the padding row comes first.
+                int y = 31 - row;
+                if (x == 61 || y == 31 || left + x is < 0 or >= 2880 || top + y is < 0 or >= 1620)
+                    Assert.Equal(new byte[] { 0, 0, 0, 255 }, px);
+                else
+                    Assert.Equal((left + x, top + y), (px[0] | (px[2] & 15) << 8, px[1] | (px[2] >> 4) << 8));
+            }
     }
 
     [Fact]

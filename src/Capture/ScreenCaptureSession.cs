@@ -133,10 +133,15 @@ internal sealed class ScreenCaptureSession : IDisposable
             var nativeSurface = frame.Surface;
             using var tex = new ID3D11Texture2D(CaptureHelper.GetNativeTexture2DFromSurface(nativeSurface));
 
-            // Copy only the region: GPU→staging box copy, then CPU read.
-            var box = new Vortice.Mathematics.Box(_srcLeft, _srcTop, 0,
-                              _srcLeft + _srcWidth, _srcTop + _srcHeight, 1);
-            _context!.CopySubresourceRegion(_staging!, 0, 0, 0, 0, tex, 0, box);
+            // Copy only the region: GPU→staging box copy, then CPU read. D3D11 copies nothing for a
+            // box outside the source, so the box is clipped to the monitor's texture and the part
+            // on it lands where it lies in the region.
+            var desc = tex.Description;
+            int left = Math.Max(_srcLeft, 0), top = Math.Max(_srcTop, 0);
+            int padLeft = left - _srcLeft, padTop = top - _srcTop;
+            var box = new Vortice.Mathematics.Box(left, top, 0,
+                              Math.Min(_srcLeft + _srcWidth, (int)desc.Width), Math.Min(_srcTop + _srcHeight, (int)desc.Height), 1);
+            _context!.CopySubresourceRegion(_staging!, 0, (uint)padLeft, (uint)padTop, 0, tex, 0, box);
 
             _context.Map(_staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None, out var map);
             try
@@ -154,18 +159,19 @@ internal sealed class ScreenCaptureSession : IDisposable
                     // RowPitch can exceed width×4, so rows are copied one at a time using the
                     // source stride.
                     int srcStride = (int)map.RowPitch;
-                    int copyCols = Math.Min(_srcWidth, _outWidth);
-                    int copyRows = Math.Min(_srcHeight, _outHeight);
+                    int copyCols = Math.Min(box.Right - _srcLeft, _outWidth);
+                    int copyRows = Math.Min(box.Bottom - _srcTop, _outHeight);
                     for (int y = 0; y < copyRows; y++)
                     {
                         Marshal.Copy(IntPtr.Add(new IntPtr(srcBase), y * srcStride),
                                      dest, y * outStride, copyCols * 4);
-                        // pad right columns of this row
-                        for (int x = copyCols; x < _outWidth; x++)
-                        {
-                            int p = y * outStride + x * 4;
-                            dest[p] = 0; dest[p + 1] = 0; dest[p + 2] = 0; dest[p + 3] = 255;
-                        }
+                        // pad right columns of this row, and this row's part off the monitor's left or top
+                        for (int x = 0; x < _outWidth; x++)
+                            if (x >= copyCols || x < padLeft || y < padTop)
+                            {
+                                int p = y * outStride + x * 4;
+                                dest[p] = 0; dest[p + 1] = 0; dest[p + 2] = 0; dest[p + 3] = 255;
+                            }
                     }
                     // pad bottom rows
                     for (int y = copyRows; y < _outHeight; y++)
