@@ -47,7 +47,7 @@ internal static class Program
         audio.DataAvailable += (_, e) => encoder.WriteAudio(e.Buffer, e.BytesRecorded);
 
         // Sources start first, so the transcoder's first requests find samples queued rather than
-        // waiting out its one-second poll.
+        // waiting on its poll.
         screen.Start();
         audio.StartRecording();
         encoder.StartTranscode();

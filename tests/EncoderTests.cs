@@ -35,6 +35,20 @@ public sealed class EncoderTests : IDisposable
     }
 
     [Fact]
+    public async Task VideoGoesOnAfterAStillScreen()
+    {
+        using var encoder = new WinRtEncoder(_path, 2, 2, 30, 48000, 2);
+        await encoder.InitializeAsync();
+        encoder.StartTranscode();
+        // A still screen sends no frames; the next one comes seconds later.
+        await Task.Delay(3000);
+        encoder.WriteVideoFrame(new byte[16], 8, 0, 333333);
+        await Task.Delay(100);
+        await encoder.FinalizeAsync();
+        Assert.Single(Recording.Read(_path).Video);
+    }
+
+    [Fact]
     public async Task FullQueueDropsTheOldestSamples()
     {
         var rec = await EncodeAsync(e =>

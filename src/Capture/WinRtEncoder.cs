@@ -129,12 +129,12 @@ internal sealed class WinRtEncoder : IDisposable
         }
 
         // When the queue is empty, the request is held open with a deferral and polled every 5 ms,
-        // up to 200 tries (about one second). If nothing arrives in that time, or end of stream is
-        // set, a null sample is returned, which the source takes as the end of that stream.
+        // however long the screen stays still, until a sample arrives or end of stream is set;
+        // only then is a null sample returned, which the source takes as the end of that stream.
         var deferral = request.GetDeferral();
         _ = Task.Run(async () =>
         {
-            for (int i = 0; i < 200 && !_endOfStream; i++)
+            while (!_endOfStream)
             {
                 if (queue.TryDequeue(out var s))
                 {
