@@ -26,6 +26,7 @@ internal sealed class WinRtEncoder : IDisposable
     private MediaTranscoder? _transcoder;
     private PrepareTranscodeResult? _prepareResult;
     private IAsyncActionWithProgress<double>? _transcodeAction;
+    private IDisposable? _outputStream;
 
     private long _audioSamplesWritten;
     private readonly long _audioBlockAlign;
@@ -85,6 +86,7 @@ internal sealed class WinRtEncoder : IDisposable
 
         var outputFile = await GetOutputStorageFileAsync();
         var outputStream = await outputFile.OpenAsync(FileAccessMode.ReadWrite);
+        _outputStream = outputStream;
 
         _transcoder = new MediaTranscoder { HardwareAccelerationEnabled = true };
         // Preparation must succeed before StartTranscode can run. StartTranscode does nothing when
@@ -231,11 +233,15 @@ internal sealed class WinRtEncoder : IDisposable
         // both streams, so awaiting the transcode can complete.
         _endOfStream = true;
 
-        if (_transcodeAction is not null)
+        try
         {
-            // Transcode errors are swallowed, and the path is returned whether or not the file
-            // finished.
-            try { await _transcodeAction; } catch { }
+            // Transcode errors reach the caller, so a broken file is not taken for a finished one.
+            if (_transcodeAction is not null) await _transcodeAction;
+        }
+        finally
+        {
+            // Closing the output stream releases the file, whether or not the transcode finished.
+            _outputStream?.Dispose();
         }
 
         return _outputPath;
