@@ -9,7 +9,10 @@ namespace ScreenRecorder.Capture;
 
 internal static class CaptureHelper
 {
-    sealed record Device(ID3D11Device D3D) : IDirect3DDevice;
+    sealed record Device(ID3D11Device D3D) : IDirect3DDevice
+    {
+        public void Dispose() { }
+    }
 
     sealed record Surface(ID3D11Texture2D Texture) : IDirect3DSurface;
 

@@ -35,7 +35,7 @@ namespace Windows.Graphics.DirectX
 
 namespace Windows.Graphics.DirectX.Direct3D11
 {
-    public interface IDirect3DDevice;
+    public interface IDirect3DDevice : IDisposable;
 
     public interface IDirect3DSurface;
 }

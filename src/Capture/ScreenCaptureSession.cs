@@ -43,6 +43,7 @@ internal sealed class ScreenCaptureSession : IDisposable
     Direct3D11CaptureFramePool? _framePool;
     GraphicsCaptureSession? _session;
     bool _disposed;
+    readonly Lock _frameLock = new();
 
     public ScreenCaptureSession(Rect regionDip)
     {
@@ -114,8 +115,11 @@ internal sealed class ScreenCaptureSession : IDisposable
 
     void OnFrameArrived(Direct3D11CaptureFramePool sender, object args)
     {
+        // Dispose takes this lock, so it waits for a frame in progress, and later frames return.
+        _frameLock.Enter();
         try
         {
+            if (_disposed) return;
             using var frame = sender.TryGetNextFrame();
             if (frame is null) return;
 
@@ -197,6 +201,7 @@ internal sealed class ScreenCaptureSession : IDisposable
             // text.
             Error?.Invoke("Screen capture: " + ex.Message);
         }
+        finally { _frameLock.Exit(); }
     }
 
     public void Stop()
@@ -210,13 +215,13 @@ internal sealed class ScreenCaptureSession : IDisposable
     {
         // Repeated Dispose calls do nothing after the first.
         if (_disposed) return;
-        _disposed = true;
+        lock (_frameLock) _disposed = true;
         // The session and pool are released before the D3D objects they were created from, and the
         // device is released last.
         try { _session?.Dispose(); } catch { /* ignore */ }
         try { _framePool?.Dispose(); } catch { /* ignore */ }
         try { _staging?.Dispose(); } catch { /* ignore */ }
-        try { _winrtDevice = null; } catch { /* ignore */ }
+        try { _winrtDevice?.Dispose(); } catch { /* ignore */ }
         try { _context?.Dispose(); } catch { /* ignore */ }
         try { _device?.Dispose(); } catch { /* ignore */ }
     }
