@@ -1,7 +1,5 @@
-// Stand-in for WPF's System.Windows.Point and Rect (WindowsBase), which only Windows has.
+// Stand-in for WPF's System.Windows.Rect (WindowsBase), which only Windows has.
 namespace System.Windows;
-
-public readonly record struct Point(double X, double Y);
 
 public readonly record struct Rect(double X, double Y, double Width, double Height)
 {

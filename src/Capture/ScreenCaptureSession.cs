@@ -6,8 +6,6 @@ using Windows.Graphics.DirectX;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using ScreenRecorder;
-using D3D11 = Vortice.Direct3D11.D3D11;
 
 namespace ScreenRecorder.Capture;
 
@@ -47,11 +45,9 @@ internal sealed class ScreenCaptureSession : IDisposable
 
     public ScreenCaptureSession(Rect regionDip)
     {
-        // Locate the monitor containing the region (by its center).
-        var center = new Point(regionDip.X + regionDip.Width / 2, regionDip.Y + regionDip.Height / 2);
         // The monitor is picked by the region's centre. A region spanning monitors is captured
         // only from that one monitor.
-        var mon = MonitorUtil.FromPoint(center.X, center.Y);
+        var mon = MonitorUtil.FromPoint(regionDip.X + regionDip.Width / 2, regionDip.Y + regionDip.Height / 2);
 
         // DIP → physical pixels relative to the monitor origin.
         int regionLeftPhys = (int)Math.Round(regionDip.Left * mon.DpiScaleX);
@@ -76,8 +72,8 @@ internal sealed class ScreenCaptureSession : IDisposable
 
     void Initialize(nint hmon, MonitorUtil.RECT monRect)
     {
-        D3D11.D3D11CreateDevice(IntPtr.Zero, Vortice.Direct3D.DriverType.Hardware,
-            DeviceCreationFlags.BgraSupport, System.Array.Empty<FeatureLevel>(), out _device, out _context);
+        D3D11.D3D11CreateDevice(IntPtr.Zero, DriverType.Hardware,
+            DeviceCreationFlags.BgraSupport, Array.Empty<FeatureLevel>(), out _device, out _context);
 
         using var dxgi = _device.QueryInterface<IDXGIDevice>();
         _winrtDevice = CaptureHelper.CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer);
@@ -134,8 +130,7 @@ internal sealed class ScreenCaptureSession : IDisposable
             if (_lastFedHns >= 0 && relHns - _lastFedHns < FrameIntervalHns) return; // throttle to TargetFps
             _lastFedHns = relHns;
 
-            var nativeSurface = frame.Surface;
-            using var tex = new ID3D11Texture2D(CaptureHelper.GetNativeTexture2DFromSurface(nativeSurface));
+            using var tex = new ID3D11Texture2D(CaptureHelper.GetNativeTexture2DFromSurface(frame.Surface));
 
             // Copy only the region: GPU→staging box copy, then CPU read. D3D11 copies nothing for a
             // box outside the source, so the box is clipped to the monitor's texture and the part
@@ -157,34 +152,30 @@ internal sealed class ScreenCaptureSession : IDisposable
 
                 // Copy only the rows/columns inside the source texture; pad the rest with
                 // opaque black so the buffer is a fixed _outWidth×_outHeight.
-                unsafe
+                // RowPitch can exceed width×4, so rows are copied one at a time using the
+                // source stride.
+                int srcStride = (int)map.RowPitch;
+                int copyCols = Math.Min(box.Right - _srcLeft, _outWidth);
+                int copyRows = Math.Min(box.Bottom - _srcTop, _outHeight);
+                for (int y = 0; y < copyRows; y++)
                 {
-                    byte* srcBase = (byte*)map.DataPointer;
-                    // RowPitch can exceed width×4, so rows are copied one at a time using the
-                    // source stride.
-                    int srcStride = (int)map.RowPitch;
-                    int copyCols = Math.Min(box.Right - _srcLeft, _outWidth);
-                    int copyRows = Math.Min(box.Bottom - _srcTop, _outHeight);
-                    for (int y = 0; y < copyRows; y++)
-                    {
-                        Marshal.Copy(IntPtr.Add(new IntPtr(srcBase), y * srcStride),
-                                     dest, y * outStride, copyCols * 4);
-                        // pad right columns of this row, and this row's part off the monitor's left or top
-                        for (int x = 0; x < _outWidth; x++)
-                            if (x >= copyCols || x < padLeft || y < padTop)
-                            {
-                                int p = y * outStride + x * 4;
-                                dest[p] = 0; dest[p + 1] = 0; dest[p + 2] = 0; dest[p + 3] = 255;
-                            }
-                    }
-                    // pad bottom rows
-                    for (int y = copyRows; y < _outHeight; y++)
-                        for (int x = 0; x < _outWidth; x++)
+                    Marshal.Copy(map.DataPointer + y * srcStride,
+                                 dest, y * outStride, copyCols * 4);
+                    // pad right columns of this row, and this row's part off the monitor's left or top
+                    for (int x = 0; x < _outWidth; x++)
+                        if (x >= copyCols || x < padLeft || y < padTop)
                         {
                             int p = y * outStride + x * 4;
                             dest[p] = 0; dest[p + 1] = 0; dest[p + 2] = 0; dest[p + 3] = 255;
                         }
                 }
+                // pad bottom rows
+                for (int y = copyRows; y < _outHeight; y++)
+                    for (int x = 0; x < _outWidth; x++)
+                    {
+                        int p = y * outStride + x * 4;
+                        dest[p] = 0; dest[p + 1] = 0; dest[p + 2] = 0; dest[p + 3] = 255;
+                    }
 
                 FrameArrived?.Invoke(new FrameData(dest, _outWidth, _outHeight, outStride, relHns, FrameIntervalHns));
             }
