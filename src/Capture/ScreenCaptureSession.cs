@@ -30,7 +30,7 @@ internal sealed class ScreenCaptureSession : IDisposable
     /// 10,000,000 / 30 truncates to 333333 hns, which is the nominal duration given to every
     /// delivered frame.
     /// </summary>
-    const long FrameIntervalHns = 10_000_000L / TargetFps; // 333333
+    const long FrameIntervalHns = TimeSpan.TicksPerSecond / TargetFps; // 333333
     long _firstFrameHns = -1, _lastFedHns = -1;
 
     ID3D11Device? _device;

@@ -213,8 +213,8 @@ internal sealed class WinRtEncoder : IDisposable
         // Audio timestamps come from the running sample count, not the wall clock. For example, at
         // 48000 Hz with 960 samples already written, the time is 960*10^7/48000 = 200000 ticks,
         // which is 20 ms.
-        long timeHns = _audioSamplesWritten * 10000000L / _audioSampleRate;
-        long durHns = samples * 10000000L / _audioSampleRate;
+        long timeHns = _audioSamplesWritten * TimeSpan.TicksPerSecond / _audioSampleRate;
+        long durHns = samples * TimeSpan.TicksPerSecond / _audioSampleRate;
         _audioSamplesWritten += samples;
 
         var sample = MediaStreamSample.CreateFromBuffer(CreateBuffer(data, byteCount), TimeSpan.FromTicks(timeHns));
