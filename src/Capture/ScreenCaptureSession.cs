@@ -161,13 +161,18 @@ internal sealed class ScreenCaptureSession : IDisposable
                 {
                     Marshal.Copy(map.DataPointer + y * srcStride,
                                  dest, y * outStride, copyCols * 4);
-                    // pad right columns of this row, and this row's part off the monitor's left or top
-                    for (int x = 0; x < _outWidth; x++)
-                        if (x >= copyCols || x < padLeft || y < padTop)
-                        {
-                            int p = y * outStride + x * 4;
-                            dest[p] = 0; dest[p + 1] = 0; dest[p + 2] = 0; dest[p + 3] = 255;
-                        }
+                    // pad right columns of this row
+                    for (int x = copyCols; x < _outWidth; x++)
+                    {
+                        int p = y * outStride + x * 4;
+                        dest[p] = 0; dest[p + 1] = 0; dest[p + 2] = 0; dest[p + 3] = 255;
+                    }
+                    // pad this row's part off the monitor's left or top
+                    for (int x = 0; x < (y < padTop ? copyCols : padLeft); x++)
+                    {
+                        int p = y * outStride + x * 4;
+                        dest[p] = 0; dest[p + 1] = 0; dest[p + 2] = 0; dest[p + 3] = 255;
+                    }
                 }
                 // pad bottom rows
                 for (int y = copyRows; y < _outHeight; y++)
